@@ -123,3 +123,20 @@ insert into SYS_USERPROFILE values ('admin', '', '', null, '', 'admin');
 insert into SYS_GRP values ('HIS', 'root', 'Root', 'role', '', '', 1, '', 'admin');
 insert into SYS_GRPUSER values ('HIS', 'root', 'admin', '', 'admin');
 insert into SYS_CONN values ('HISDB', 'db01', 'HIS', 'his', 'his', 'HISDB', 'SQLOLEDB', '', '', 'admin');
+
+insert into SYS_WORD values ('type', 'YesOrNo', 'Yes or no', '', 1, 'y', '', 'admin');
+insert into SYS_WORD values ('YesOrNo', 'y', 'Yes', '', 1, 'y', '', 'admin');
+insert into SYS_WORD values ('YesOrNo', 'n', 'No', '', 2, 'y', '', 'admin');
+
+insert into SYS_PGM values ('01', '', 'System', '', 'y', 'y', '0', '', '', '', 1, '', 'admin');
+insert into SYS_PGM values ('01-03', '01', 'System maintenance', '', 'y', 'y', '0', '', '', '', 3, '', 'admin');
+insert into SYS_PGM values ('01-03-01', '01-03', 'Connection table', 'Modules/System_mnt/System_mnt_01.aspx', 'y', 'y', '0', '', '', '', 1, '', 'admin');
+insert into SYS_PGM values ('01-03-02', '01-03', 'Module settings', 'Modules/System_mnt/System_mnt_02.aspx', 'y', 'y', '0', '', '', '', 2, '', 'admin');
+insert into SYS_PGM values ('01-03-03', '01-03', 'Program tree', 'Modules/System_mnt/System_mnt_03.aspx', 'y', 'y', '0', '', '', '', 3, '', 'admin');
+insert into SYS_PGM values ('01-03-04', '01-03', 'Groups', 'Modules/System_mnt/System_mnt_04.aspx', 'y', 'y', '0', '', '', '', 4, '', 'admin');
+insert into SYS_PGM values ('01-03-05', '01-03', 'Users', 'Modules/System_mnt/System_mnt_05.aspx', 'y', 'y', '0', '', '', '', 5, '', 'admin');
+insert into SYS_PGM values ('01-03-08', '01-03', 'Word table', 'Modules/System_mnt/System_mnt_08.aspx?prefix=sys', 'y', 'y', '0', '', '', '', 8, '', 'admin');
+insert into SYS_PGM values ('01-03-13', '01-03', 'My profile', 'Modules/System_mnt/System_mnt_13.aspx', 'y', 'y', '1', '', '', '', 13, '', 'admin');
+insert into SYS_PGM values ('02', '', 'Basic data', '', 'y', 'y', '0', '', '', '', 2, '', 'admin');
+insert into SYS_PGM values ('02-03', '02', 'Basic maintenance', '', 'y', 'y', '0', '', '', '', 3, '', 'admin');
+insert into SYS_PGM values ('02-03-01', '02-03', 'Basic word table', 'Modules/System_mnt/System_mnt_08.aspx?prefix=bsc', 'y', 'y', '0', '', '', '', 1, '', 'admin');
