@@ -41,6 +41,17 @@ public class BuildControl
         return ArrayObjectFilter(dtWord);
     }
 
+    /// <summary>使用中的系統別 (value, text, order)</summary>
+    public DataTable GetSysType()
+    {
+        DB db = DB.CreateDB(ProjSettings.GetOdbcConnSettings());
+        DataTable dt = new DataTable();
+        DBParams aParams = new DBParams();
+        aParams.Add(new DBParam("@INI_USED", "y"));
+        db.GetDataTable(ref dt, "select INI_SYSTYPE as [value], INI_SYSNAME as [text], INI_SYSTYPE as [order] from SYS_INI where INI_USED=? order by INI_SYSTYPE", aParams.ToArray());
+        return dt;
+    }
+
     private static string Escape(string sText)
     {
         return sText.Replace("\\", "\\\\").Replace("'", "\\'");

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Configuration;
+using System.Web;
 using System.Web.Script.Serialization;
 
 /// <summary>
@@ -42,6 +43,19 @@ public static class ProjSettings
     public static ConnectionStringSettings GetOdbcConnSettings(DsnKinds kind = DsnKinds.System)
     {
         return ConfigurationManager.ConnectionStrings[kind == DsnKinds.BaseData ? "BaseData" : "System"];
+    }
+
+    /// <summary>前端除錯模式：開啟時選單也列出測試中的程式</summary>
+    public static bool ClientDebugMode
+    {
+        get { return bool.Parse(ConfigurationManager.AppSettings["ClientDebugMode"] ?? "false"); }
+    }
+
+    /// <summary>相對於網站的網址轉成絕對網址，空字串不變</summary>
+    public static string ResoveURL(string sUrl)
+    {
+        if (sUrl == "") return "";
+        return HttpRuntime.AppDomainAppVirtualPath.TrimEnd('/') + "/" + sUrl.TrimStart('~', '/');
     }
 
     public static string GenMsgObj(MsgKinds kind, string sMsg)

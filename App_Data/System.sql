@@ -140,3 +140,17 @@ insert into SYS_PGM values ('01-03-13', '01-03', 'My profile', 'Modules/System_m
 insert into SYS_PGM values ('02', '', 'Basic data', '', 'y', 'y', '0', '', '', '', 2, '', 'admin');
 insert into SYS_PGM values ('02-03', '02', 'Basic maintenance', '', 'y', 'y', '0', '', '', '', 3, '', 'admin');
 insert into SYS_PGM values ('02-03-01', '02-03', 'Basic word table', 'Modules/System_mnt/System_mnt_08.aspx?prefix=bsc', 'y', 'y', '0', '', '', '', 1, '', 'admin');
+
+insert into SYS_WORD values ('type', 'GroupType', 'Group type', '', 2, 'y', '', 'admin');
+insert into SYS_WORD values ('GroupType', 'role', 'Role', '', 1, 'y', '', 'admin');
+insert into SYS_WORD values ('GroupType', 'group', 'Group', '', 2, 'y', '', 'admin');
+insert into SYS_WORD values ('GroupType', 'team', 'Team', '', 3, 'y', '', 'admin');
+insert into SYS_WORD values ('type', 'Competence', 'Competence', '', 3, 'y', '', 'admin');
+insert into SYS_WORD values ('Competence', 'A', 'All', '', 1, 'y', '', 'admin');
+insert into SYS_WORD values ('Competence', 'S', 'Self', '', 2, 'y', '', 'admin');
+
+insert into SYS_GRP values ('HIS', 'doctor', 'Doctor', 'role', '', '', 2, '', 'admin');
+insert into SYS_GRP values ('HIS', 'nurse', 'Nurse', 'role', '', '', 3, '', 'admin');
+insert into SYS_GRP values ('HIS', 'ward1', 'Ward 1', 'group', 'A', 'S', 1, '', 'admin');
+insert into SYS_GRP values ('HIS', 'teamA', 'Team A', 'team', '', '', 1, '', 'admin');
+insert into SYS_PGMGRP values ('HIS', '01-03-04', 'root', '', 'admin');
