@@ -39,7 +39,7 @@ stop:
 test: build
 	$(MAKE) db
 	$(MAKE) start
-	SITE_URL=$(SITE_URL) dotnet test tests; status=$$?; $(MAKE) stop; exit $$status
+	SITE_URL=$(SITE_URL) SITE_DB=$(CURDIR)/App_Data/System.db dotnet test tests; status=$$?; $(MAKE) stop; exit $$status
 
 run: build App_Data/System.db
 	@trap '$(MAKE) -s stop' INT TERM EXIT; $(MAKE) -s start; echo "Serving $(SITE_URL) until stopped (Ctrl-C)"; while sleep 3600; do :; done

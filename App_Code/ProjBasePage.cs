@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 
 /// <summary>
@@ -40,6 +41,12 @@ public class ProjBasePage : BaseClass.Web.BasePage
     public string GetSysDateTime()
     {
         return DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss");
+    }
+
+    /// <summary>AES 金鑰 (web.config appSettings EncryptKey)</summary>
+    public string GetEncryptKey()
+    {
+        return ConfigurationManager.AppSettings["EncryptKey"];
     }
 
     /// <summary>

@@ -154,3 +154,9 @@ insert into SYS_GRP values ('HIS', 'nurse', 'Nurse', 'role', '', '', 3, '', 'adm
 insert into SYS_GRP values ('HIS', 'ward1', 'Ward 1', 'group', 'A', 'S', 1, '', 'admin');
 insert into SYS_GRP values ('HIS', 'teamA', 'Team A', 'team', '', '', 1, '', 'admin');
 insert into SYS_PGMGRP values ('HIS', '01-03-04', 'root', '', 'admin');
+
+insert into SYS_WORD values ('type', 'UserTitle', 'User title', '', 4, 'y', '', 'admin');
+insert into SYS_WORD values ('UserTitle', 'chief', 'Chief', '', 1, 'y', '', 'admin');
+insert into SYS_WORD values ('UserTitle', 'attending', 'Attending', '', 2, 'y', '', 'admin');
+insert into SYS_WORD values ('UserTitle', 'resident', 'Resident', '', 3, 'y', '', 'admin');
+insert into Seek_Medical_Advice_Record values ('HIS', 'D900');

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -44,10 +45,43 @@ public class Site
         return response;
     }
 
-    public HttpResponseMessage Upload(string page, string fileName, byte[] content)
+    public string Upload(string page, string fileName, byte[] content)
     {
         var form = new MultipartFormDataContent { { new StringContent("preview"), "action" }, { new ByteArrayContent(content), "fileSingleUpload", fileName } };
-        return m_Client.PostAsync(PageUrl(page), form).Result;
+        return m_Client.PostAsync(PageUrl(page), form).Result.Content.ReadAsStringAsync().Result;
+    }
+
+    public byte[] Bytes(string page, string action, params (string Key, string Value)[] fields)
+        => Post(page, action, fields).Content.ReadAsByteArrayAsync().Result;
+
+    /// <summary>Reads the site's database for what no page shows (sqlite3; SITE_DB points at it).</summary>
+    public static string Sql(string query)
+    {
+        string db = Environment.GetEnvironmentVariable("SITE_DB") ?? Path.Combine(AppContext.BaseDirectory, "../../../../App_Data/System.db");
+        using Process p = Process.Start(new ProcessStartInfo("sqlite3", [db, query]) { RedirectStandardOutput = true });
+        string output = p.StandardOutput.ReadToEnd().Trim();
+        p.WaitForExit();
+        return output;
+    }
+
+    /// <summary>A 24-bit BMP of that size.</summary>
+    public static byte[] Bmp(int width, int height)
+    {
+        int stride = (width * 3 + 3) / 4 * 4, size = 54 + stride * height;
+        byte[] b = new byte[size];
+        void Int(int at, int v) => BitConverter.GetBytes(v).CopyTo(b, at);
+        b[0] = (byte)'B'; b[1] = (byte)'M'; Int(2, size); Int(10, 54); Int(14, 40); Int(18, width); Int(22, height);
+        b[26] = 1; b[28] = 24; Int(34, stride * height);
+        return b;
+    }
+
+    /// <summary>Width and height from a JPEG's frame header.</summary>
+    public static (int Width, int Height) JpegSize(byte[] jpeg)
+    {
+        Assert.True(jpeg.Length > 2 && jpeg[0] == 0xFF && jpeg[1] == 0xD8, "not a JPEG");
+        for (int i = 2; i + 8 < jpeg.Length; i += 2 + (jpeg[i + 2] << 8 | jpeg[i + 3]))
+            if (jpeg[i + 1] is >= 0xC0 and <= 0xC2) return (jpeg[i + 7] << 8 | jpeg[i + 8], jpeg[i + 5] << 8 | jpeg[i + 6]);
+        throw new InvalidDataException("no frame header");
     }
 
     public JsonElement Json(string page, string action, params (string Key, string Value)[] fields)

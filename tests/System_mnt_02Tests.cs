@@ -53,9 +53,9 @@ public class System_mnt_02Tests
     {
         Insert("U02", "Update02");
         Assert.Equal("Warning", Kind(m_Site.Json("02", "doUpdate", ("hidKEY", "U02"), ("txtINI_SYSTYPE", "HIS"), ("txtINI_SYSNAME", "x"))));
-        Assert.Equal("Success", Kind(m_Site.Json("02", "doUpdate", ("hidKEY", "U02"), ("txtINI_SYSTYPE", "U02N"), ("txtINI_SYSNAME", "Renamed02"), ("divINI_USED", "y"))));
+        Assert.Equal("Success", Kind(m_Site.Json("02", "doUpdate", ("hidKEY", "U02"), ("txtINI_SYSTYPE", "U02N"), ("txtINI_SYSNAME", "Renamed02"), ("txtINI_TIMEOUT", "60"))));
         Assert.Equal("Renamed02", Detail("U02N", "INI_SYSNAME"));
-        Assert.Equal("y", Detail("U02N", "INI_USED"));
+        Assert.Equal("60", Detail("U02N", "INI_TIMEOUT"));
         Assert.Equal("{l10n_Common.noDataFound}", m_Site.Send("02", "qryDetail", ("value", "U02")));
     }
 

@@ -82,7 +82,7 @@ public class System_mnt_04Tests
         Assert.Equal(new[] { "admin" }, Column(rows, "ID"));
         Assert.Equal(new[] { "Administrator" }, Column(rows, "NAME"));
         Assert.Equal("1", m_Site.Send("04", "queryCount", ("value", "HISroot")));
-        Assert.Equal("0", m_Site.Send("04", "queryCount", ("value", "HISnurse")));
+        Assert.Equal("0", m_Site.Send("04", "queryCount", ("value", "HISnone")));
     }
 
     [Fact]

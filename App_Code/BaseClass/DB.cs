@@ -92,12 +92,24 @@ namespace BaseClass.Data
             }
         }
 
+        /// <summary>
+        /// 讀出資料表 (不依結構設定主鍵，join 的結果才不會被合併)
+        /// </summary>
         private static DataTable Fill(DbCommand cmd)
         {
             DataTable dt = new DataTable();
             using (DbDataReader reader = cmd.ExecuteReader())
             {
-                dt.Load(reader);
+                foreach (DataRow drColumn in reader.GetSchemaTable().Rows)
+                {
+                    dt.Columns.Add((string)drColumn["ColumnName"], (Type)drColumn["DataType"]);
+                }
+                object[] aValues = new object[reader.FieldCount];
+                while (reader.Read())
+                {
+                    reader.GetValues(aValues);
+                    dt.Rows.Add(aValues);
+                }
             }
             return dt;
         }

@@ -8,7 +8,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Drawing;
 using BaseClass.Data;
-using BaseClass.Text;
 
 [ProgramAttribute("01-03-05")]
 public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
@@ -619,7 +618,7 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
         aParams = new DBParams();
         aParams.Add(new DBParam("@KEY", GetQueryString("txtUPF_DOCTORID", "")));
         aParams.Add(new DBParam("@UPF_USERID", GetQueryString("hidKEY", "")));
-        if (oDB.Query(sSQL, aParams.ToArray()) == true)
+        if (GetQueryString("txtUPF_DOCTORID", "").Length > 0 && oDB.Query(sSQL, aParams.ToArray()) == true)
         {
             return ProjSettings.GenMsgObj(ProjSettings.MsgKinds.Warning, "&lt;@l10n_System_mnt_05.UPF_DOCTORID@&gt; @l10n_Common.duplicate@");
         }

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using BaseClass.Data;
-using BaseClass.Text;
 using System.Text;
 using System.Data;
 using System.Linq;
