@@ -32,9 +32,9 @@ start: build
 	@for i in $$(seq 120); do curl -sf -o /dev/null $(SITE_URL)/stubs/SignIn.ashx && exit 0; sleep 1; done; echo "the site did not start"; exit 1
 
 stop:
-	-[ -f $(RUN)/nginx.pid ] && kill $$(cat $(RUN)/nginx.pid)
-	-[ -f $(RUN)/mono.pid ] && kill $$(cat $(RUN)/mono.pid)
-	rm -f $(RUN)/nginx.pid $(RUN)/mono.pid
+	@for f in $(RUN)/nginx.pid $(RUN)/mono.pid; do \
+		[ -f $$f ] || continue; pid=$$(cat $$f); kill $$pid 2>/dev/null; \
+		while kill -0 $$pid 2>/dev/null; do sleep 0.2; done; rm -f $$f; done
 
 test: build
 	$(MAKE) db

@@ -160,3 +160,7 @@ insert into SYS_WORD values ('UserTitle', 'chief', 'Chief', '', 1, 'y', '', 'adm
 insert into SYS_WORD values ('UserTitle', 'attending', 'Attending', '', 2, 'y', '', 'admin');
 insert into SYS_WORD values ('UserTitle', 'resident', 'Resident', '', 3, 'y', '', 'admin');
 insert into Seek_Medical_Advice_Record values ('HIS', 'D900');
+
+insert into BSC_WORD values ('type', 'Gender', 'Gender', '', 1, 'y', '', 'admin');
+insert into BSC_WORD values ('Gender', 'M', 'Male', 'male', 1, 'y', '', 'admin');
+insert into BSC_WORD values ('Gender', 'F', 'Female', 'female', 2, 'y', '', 'admin');

@@ -17,6 +17,7 @@ using BaseClass.Web;
 using BaseClass.Data;
 
 public partial class Modules_System_mnt_System_mnt_08 : ProjBasePage {
+    protected System.Web.UI.HtmlControls.HtmlGenericControl System_mnt_08;
     protected new DefaultProfile Profile { get { return (DefaultProfile)this.Context.Profile; } }
     protected new ASP.global_asax ApplicationInstance { get { return (ASP.global_asax)(this.Context.ApplicationInstance); } }
 
@@ -609,11 +610,12 @@ public partial class Modules_System_mnt_System_mnt_08 : ProjBasePage {
                 // This empty marker adds a blank line after each group.
                 aryMsg.Add ("@@@");
             }
-            // Drops the final blank-line marker and the comma after the last entry. If the last
-            // group has no entries, the second-to-last item is its comment line and the replace
-            // does nothing. With no groups at all, the list stays empty.
+            // Drops the final blank-line marker and the comma after the last entry, which is in
+            // an earlier group when the last groups have no entries. With no groups at all, the
+            // list stays empty.
             if (aryMsg.Count >= 2) {
-                aryMsg[aryMsg.Count - 2] = aryMsg[aryMsg.Count - 2].Replace(",@@@","@@@");
+                int nLastEntry = aryMsg.FindLastIndex(sItem => sItem.EndsWith(",@@@"));
+                if (nLastEntry >= 0) aryMsg[nLastEntry] = aryMsg[nLastEntry].Replace(",@@@","@@@");
                 aryMsg.RemoveAt(aryMsg.Count - 1);
             }
             // Every @@@ becomes a line break only here, after the list is fully built.
