@@ -18,7 +18,7 @@ public class System_mnt_08Tests
     [Fact]
     public void OpenPageTakesTheProgramIdTableAndGridIdFromThePrefix()
     {
-        string Title(string query) => Regex(m_Site.Get(PageUrl("08") + query), "<title>(.*)</title>");
+        string Title(string query) => System.Text.RegularExpressions.Regex.Match(m_Site.Get(PageUrl("08") + query), "<title>(.*)</title>").Groups[1].Value;
         Assert.Equal("01-03-08", Title(""));
         Assert.Equal("02-03-01", Title("?prefix=bsc"));
         Assert.Equal("{\"WD_CODE\":\"20\",\"WD_NAME\":\"100\",\"WD_VALUE\":\"200\"}", m_Site.Attr("08", "System_mnt_08_SYS", "columnLength", "?prefix=sys"));
@@ -27,8 +27,6 @@ public class System_mnt_08Tests
         Assert.Equal("{l10n_System_mnt_08.WD_CODE},{l10n_System_mnt_08.WD_NAME},{l10n_System_mnt_08.WD_VALUE},{l10n_System_mnt_08.WD_ORDER},{l10n_System_mnt_08.WD_DISPLAY}",
             m_Site.Attr("08", "System_mnt_08_SYS", "dynamicColumn"));
     }
-
-    private static string Regex(string text, string pattern) => System.Text.RegularExpressions.Regex.Match(text, pattern).Groups[1].Value;
 
     [Fact]
     public void ExportColumnIsOfferedToRootMembersOnly()
