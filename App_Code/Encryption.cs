@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 /// <summary>
-/// AES 加解密 (Base64)：同一文字與金鑰永遠得到同一密文
+/// AES 加密 (Base64)：同一文字與金鑰永遠得到同一密文
 /// </summary>
 public static class Encryption
 {
@@ -23,17 +23,6 @@ public static class Encryption
         {
             byte[] aText = Encoding.UTF8.GetBytes(sText);
             return System.Convert.ToBase64String(encryptor.TransformFinalBlock(aText, 0, aText.Length));
-        }
-    }
-
-    public static string AESDecode(string sCipher, string sKey)
-    {
-        if (sCipher == "") return "";
-        using (Aes aes = CreateAes(sKey))
-        using (ICryptoTransform decryptor = aes.CreateDecryptor())
-        {
-            byte[] aCipher = System.Convert.FromBase64String(sCipher);
-            return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(aCipher, 0, aCipher.Length));
         }
     }
 }

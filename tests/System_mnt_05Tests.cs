@@ -17,6 +17,10 @@ public class System_mnt_05Tests
 
     private JsonElement Detail(string id) => m_Site.Json("05", "qryDetail", ("value", id + "@HIS"))[0];
 
+    /// <summary>Page 13 takes a password as the old one only when it is the stored one.</summary>
+    private static bool HasPassword(string id, string password) =>
+        Kind(new Site(id).Json("13", "doUpdate", ("txtUB_PWD", password), ("txtOLD_PWD", password))) == "Success";
+
     private static string Doctor(string doctorId) => Sql($"select DR_NAME||'|'||DR_RANK||'|'||DR_USERID from BSC_DOCTOR where DR_HOSPITALID='HIS' and DR_ID='{doctorId}'");
 
     [Fact]
@@ -43,11 +47,11 @@ public class System_mnt_05Tests
     }
 
     [Fact]
-    public void DetailDecodesThePasswordAndGivesTheGroupIds()
+    public void DetailGivesTheGroupIdsButNoPassword()
     {
         Insert("d05");
         var row = Detail("d05");
-        Assert.Equal("pw-d05", row.GetProperty("UB_PWD").GetString());
+        Assert.Equal("", row.GetProperty("UB_PWD").GetString());
         Assert.Equal("20260102", row.GetProperty("UB_STARTDATE").GetString());
         Assert.Equal(new[] { "nurse", "ward1", "teamA" }, new[] { "UB_ROLE", "UB_GROUP", "UB_TEAM" }.Select(c => row.GetProperty(c).GetString()));
         Assert.NotEqual("pw-d05", Sql("select UB_PWD from SYS_USERBASE where UB_USERID='d05'"));
@@ -77,9 +81,11 @@ public class System_mnt_05Tests
         Assert.Equal("Success", Kind(msg));
         Assert.Equal("{l10n_Common.noDataFound}", m_Site.Send("05", "qryDetail", ("value", "u05@HIS")));
         var row = Detail("u05new");
-        Assert.Equal(new[] { "Renamed", "D205", "doctor", "", "pw-u05new" }, new[] { "UB_NAME", "UPF_DOCTORID", "UB_ROLE", "UB_GROUP", "UB_PWD" }.Select(c => row.GetProperty(c).GetString()));
+        Assert.Equal(new[] { "Renamed", "D205", "doctor", "" }, new[] { "UB_NAME", "UPF_DOCTORID", "UB_ROLE", "UB_GROUP" }.Select(c => row.GetProperty(c).GetString()));
+        Assert.True(HasPassword("u05new", "pw-u05new"));
         Assert.Equal("Renamed|resident|u05new", Doctor("D205"));
-        Assert.Equal("Success", Kind(m_Site.Json("05", "doUpdate", User("u05other", "nurse", "", ("hidKEY", "u05other")))));
+        Assert.Equal("Success", Kind(m_Site.Json("05", "doUpdate", User("u05other", "nurse", "", ("hidKEY", "u05other"), ("txtUB_PWD", "")))));
+        Assert.True(HasPassword("u05other", "pw-u05other"));
     }
 
     [Fact]

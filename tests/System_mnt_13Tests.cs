@@ -27,7 +27,7 @@ public class System_mnt_13Tests
     [Fact]
     public void DetailIsTheSignedInUserWithoutPassword()
     {
-        var row = NewUser("d13").Json("13", "qryDetail")[0];
+        var row = NewUser("d13").Json("13", "qryDetail", ("value", "admin@HIS"))[0];
         Assert.Equal("d13", row.GetProperty("UB_USERID").GetString());
         Assert.Equal("nurse", row.GetProperty("UB_ROLE").GetString());
         Assert.Equal("", row.GetProperty("UB_PWD").GetString());
@@ -39,9 +39,9 @@ public class System_mnt_13Tests
         Site site = NewUser("p13");
         Assert.Equal("Error", Kind(site.Json("13", "doUpdate", ("txtUB_PWD", "new"), ("txtOLD_PWD", "wrong"))));
         Assert.Equal("Error", Kind(site.Json("13", "doUpdate", ("txtUB_PWD", "new"))));
-        Assert.Equal("old-p13", new Site().Json("05", "qryDetail", ("value", "p13@HIS"))[0].GetProperty("UB_PWD").GetString());
         Assert.Equal("Success", Kind(site.Json("13", "doUpdate", ("txtUB_PWD", "new"), ("txtOLD_PWD", "old-p13"))));
-        Assert.Equal("new", new Site().Json("05", "qryDetail", ("value", "p13@HIS"))[0].GetProperty("UB_PWD").GetString());
+        Assert.Equal("Error", Kind(site.Json("13", "doUpdate", ("txtUB_PWD", "new"), ("txtOLD_PWD", "old-p13"))));
+        Assert.Equal("Success", Kind(site.Json("13", "doUpdate", ("txtUB_PWD", "new"), ("txtOLD_PWD", "new"))));
     }
 
     [Fact]
@@ -52,7 +52,7 @@ public class System_mnt_13Tests
         Assert.Equal("success", site.Upload("13", "photo.png", Bmp(2000, 100)));
         Assert.Equal((1000, 50), JpegSize(site.Bytes("13", "previewsrc")));
         Assert.Equal("Success", Kind(site.Json("13", "doUpdate")));
-        Assert.Equal((1000, 50), JpegSize(site.Bytes("13", "photosrc", ("userid", "f13"))));
+        Assert.Equal((1000, 50), JpegSize(site.Bytes("13", "photosrc", ("userid", "admin"))));
         site.Send("13", "ClearPhoto");
         Assert.Equal("Success", Kind(site.Json("13", "doUpdate")));
         Assert.Equal(new byte[1], site.Bytes("13", "photosrc", ("userid", "f13")));

@@ -89,7 +89,7 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
 
             String[] PathSplit = oFile.FileName.Split('\\');
             String fName = PathSplit[PathSplit.Length - 1];
-            String sExt = fName.Substring(fName.LastIndexOf('.')).ToLower();
+            String sExt = fName.LastIndexOf('.') >= 0 ? fName.Substring(fName.LastIndexOf('.')).ToLower() : "";
 
             switch (sExt)
             {
@@ -384,7 +384,7 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
 
             foreach (DataRow rRow in oTable2.Rows)
             {
-                rRow["UB_PWD"] = Encryption.AESDecode(rRow["UB_PWD"].ToString(), GetEncryptKey());
+                rRow["UB_PWD"] = "";
                 rRow["UB_ROLE"] = string.Join(",", Array.ConvertAll(oTable.Select("GRP_TYPE='role'"), drGroup => drGroup["GRP_ID"].ToString())); 
                 rRow["UB_GROUP"] = string.Join(",", Array.ConvertAll(oTable.Select("GRP_TYPE='group'"), drGroup => drGroup["GRP_ID"].ToString()));
                 rRow["UB_TEAM"] = string.Join(",", Array.ConvertAll(oTable.Select("GRP_TYPE='team'"), drGroup => drGroup["GRP_ID"].ToString()));
@@ -655,7 +655,8 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
             aParams.Add(new DBParam("@UB_UPDDATE", GetSysDateTime()));
             aParams.Add(new DBParam("@UB_UPDUSER", UserInfo.GetCurrent().login_UserId));
             aParams.Add(new DBParam("@UB_USERID", GetQueryString("txtUB_USERID", "")));
-            if (oDB.ExecuteSQL(sSQL, aParams.ToArray()) == false && oDB.Exception != null)
+            // The detail sends no password, so an empty one keeps the stored password.
+            if (GetQueryString("txtUB_PWD", "") != "" && oDB.ExecuteSQL(sSQL, aParams.ToArray()) == false && oDB.Exception != null)
             {
                 throw new Exception(oDB.Exception.Message);
             }

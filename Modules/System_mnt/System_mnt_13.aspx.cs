@@ -34,9 +34,9 @@ public class Modules_System_mnt_System_mnt_13 : ProjBasePage, System.Web.Session
     #region Request Value
     private void GetRequestValue()
     {
-        m_USERID = GetQueryString<string>("userid", "");
+        m_USERID = UserInfo.GetCurrent().login_UserId;
         m_Action = GetQueryString<string>("action", "");
-        m_Value = GetQueryString<string>("value", UserInfo.GetCurrent().login_UserId + "@" + UserInfo.GetCurrent().login_SysType);
+        m_Value = UserInfo.GetCurrent().login_UserId + "@" + UserInfo.GetCurrent().login_SysType;
     }
     #endregion
 
