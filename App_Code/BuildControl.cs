@@ -52,7 +52,8 @@ public class BuildControl
         return dt;
     }
 
-    private static string Escape(string sText)
+    /// <summary>單引號字串中的值：\ 與 ' 前加 \</summary>
+    public static string Escape(string sText)
     {
         return sText.Replace("\\", "\\\\").Replace("'", "\\'");
     }

@@ -59,6 +59,14 @@ public class System_mnt_04Tests
     }
 
     [Fact]
+    public void MenuTakesAProgramThatIsItsOwnParentAsARootWithoutChildren()
+    {
+        m_Site.Send("03", "doInsert", ("txtPGM_ID", "M04-self"), ("divPGM_PARENT", "M04-self"), ("txtPGM_NAME", "Self"),
+            ("divPGM_INMENU", "y"), ("divPGM_ENABLED", "y"), ("divPGM_TESTING", "0"), ("txtPGM_ORDER", "9"));
+        Assert.EndsWith(",{'ID':'M04-self','NAME':'Self','URL':'','SITEMAPURL':'','OPEN':'','CHILDREN':[]}]", m_Site.Attr("04", "dialogSetAuthority", "source"));
+    }
+
+    [Fact]
     public void ListAndCountCarryRightsAndMemberCounts()
     {
         Insert("L04a", "team", "List04 first");

@@ -248,13 +248,14 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
             string sJSonData = "";
             try
             {
-                // Builds the whole menu tree as JSON. If loading fails, the exception text is
-                // passed on in place of the tree.
+                // Builds the whole menu tree as JSON. If loading fails, the error is logged and
+                // the tree is empty.
                 sJSonData = RanderNode(GetMenuTable("root"));
             }
             catch (Exception ExtException)
             {
-                sJSonData = ExtException.Message;
+                WriteErrorLog(ExtException);
+                sJSonData = "[]";
             }
 
             dialogSetAuthority.Attributes["source"] = aControl.ArrayObjectFilter(sJSonData);
@@ -797,7 +798,7 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
         }
         else
         {
-            sbSql.Append(" where PGM_PARENT=?");
+            sbSql.Append(" where PGM_PARENT=? and PGM_ID<>PGM_PARENT");
             aParams.Add(new DBParam("@PGM_PARENT", sRoot));
         }
         sbSql.Append(" and PGM_INMENU='y'");
@@ -829,16 +830,16 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
         {
             stringBuilder.Append("[");
             // Recursion: each item queries its own children, one database call per node. The JSON
-            // is hand-built with single quotes, and the values are not escaped.
+            // is hand-built with single quotes, and the values are escaped for them.
             stringBuilder.Append(string.Join(",",dt.Select("", "PGM_ORDER").Select(dr =>
             {
                 var res = new StringBuilder();
                 res.Append("{");
-                res.Append("'ID':'" + dr["PGM_ID"].ToString() + "',");
-                res.Append("'NAME':'" + dr["PGM_NAME"].ToString() + "',");
-                res.Append("'URL':'" + ProjSettings.ResoveURL(dr["PGM_URL"].ToString()) + "',");
-                res.Append("'SITEMAPURL':'" + ProjSettings.ResoveURL(dr["PGM_SITEMAPURL"].ToString()) + "',");
-                res.Append("'OPEN':'" + dr["PGM_OPEN"].ToString() + "',");
+                res.Append("'ID':'" + BuildControl.Escape(dr["PGM_ID"].ToString()) + "',");
+                res.Append("'NAME':'" + BuildControl.Escape(dr["PGM_NAME"].ToString()) + "',");
+                res.Append("'URL':'" + BuildControl.Escape(ProjSettings.ResoveURL(dr["PGM_URL"].ToString())) + "',");
+                res.Append("'SITEMAPURL':'" + BuildControl.Escape(ProjSettings.ResoveURL(dr["PGM_SITEMAPURL"].ToString())) + "',");
+                res.Append("'OPEN':'" + BuildControl.Escape(dr["PGM_OPEN"].ToString()) + "',");
                 DataTable childrenDt = GetMenuTable(dr["PGM_ID"].ToString());
                 res.Append("'CHILDREN':" + RanderNode(childrenDt));
                 res.Append("}");
