@@ -98,6 +98,20 @@ public class System_mnt_08Tests
     }
 
     [Fact]
+    public void AGroupCodeHoldingTypeKeepsToItsOwnEntries()
+    {
+        Save("bsc", "doInsert", "T08", "a|A|1|1|y");
+        Save("bsc", "doInsert", "T08type", "b|B|1|1|y");
+        Assert.Equal("Success", Kind(Save("bsc", "doUpdate", "T08typeNew", "c|C|1|1|y", key: "typeT08type")));
+        Assert.Equal("Success", Kind(Save("bsc", "doUpdate", "T08type", "d|D|1|1|y", key: "typeT08typeNew")));
+        Assert.Equal("0", Sql("select count(*) from BSC_WORD where WD_TYPE='T08typeNew'"));
+        Assert.Equal(new[] { "d" }, Entries("bsc", "T08type"));
+        Assert.Equal("Success", Kind(m_Site.Json("08", "doDelete", ("prefix", "bsc"), ("hidKEY", "typeT08type"))));
+        Assert.Equal("0", Sql("select count(*) from BSC_WORD where WD_TYPE='T08type'"));
+        Assert.Equal(new[] { "a" }, Entries("bsc", "T08"));
+    }
+
+    [Fact]
     public void ExportObjectStringGivesOneGroupAsHtmlEncodedLines()
     {
         Save("bsc", "doInsert", "E08", "a|Tom & Jerry|1|1|y;b|\"B\"|2|2|y");

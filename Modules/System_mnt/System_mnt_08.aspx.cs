@@ -457,9 +457,9 @@ public partial class Modules_System_mnt_System_mnt_08 : ProjBasePage {
                 p.Add(new DBParam("@WD_UPDDATE", base.GetSysDateTime()));
                 p.Add(new DBParam("@WD_UPDUSER", UserInfo.GetCurrent().login_UserId));
                 p.Add(new DBParam("@KEY", base.GetQueryString("hidKEY", "")));
-                // The old group code is taken from hidKEY with "type" removed. Entries under that
+                // The old group code is taken from hidKEY with the leading "type" removed. Entries under that
                 // old code are deleted, then inserted again under txtWD_CODE.
-                p.Add(new DBParam("@WD_TYPE", base.GetQueryString("hidKEY", "").Replace("type", "")));
+                p.Add(new DBParam("@WD_TYPE", Regex.Replace(base.GetQueryString("hidKEY", ""), "^type", string.Empty)));
                 p.Add(new DBParam("@WD_TYPE", base.GetQueryString("txtWD_CODE", "")));
                 if (!db.ExecuteSQL(sSql.Replace("%prefix%", m_KeyPREFIX), p.ToArray())) {
                     if (db.Exception != null) {
@@ -520,7 +520,7 @@ public partial class Modules_System_mnt_System_mnt_08 : ProjBasePage {
             ";
             DBParams p = new DBParams();
             p.Add(new DBParam("@KEY", base.GetQueryString("hidKEY", "")));
-            p.Add(new DBParam("@WD_TYPE", base.GetQueryString("hidKEY", "").Replace("type", "")));
+            p.Add(new DBParam("@WD_TYPE", Regex.Replace(base.GetQueryString("hidKEY", ""), "^type", string.Empty)));
             if (!db.ExecuteSQL(sSql.Replace("%prefix%", m_KeyPREFIX), p.ToArray())) {
                 if (db.Exception != null) {
                     throw new Exception(db.Exception.Message);
