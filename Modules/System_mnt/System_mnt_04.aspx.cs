@@ -55,7 +55,7 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
     protected System.Web.UI.HtmlControls.HtmlGenericControl System_mnt_04;
 	
 	/// <summary>処理区分名</summary>
-	private new string m_Action;
+	private string m_Action;
 	/// <summary>ページ当り行数</summary>
 	private string m_Size;
 	/// <summary>ページ目（０はじまり）</summary>
@@ -75,7 +75,7 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
     /// <summary>IE6スキーマ</summary>
     private string m_KeyGridColumn;
     /// <summary>プロファイル情報</summary>
-    protected new System.Web.Profile.DefaultProfile Profile
+    protected System.Web.Profile.DefaultProfile Profile
     {
         get
         {
@@ -84,7 +84,7 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
     }
 
     /// <summary>アプリケーションインスタンス情報</summary>
-    protected new ASP.global_asax ApplicationInstance
+    protected ASP.global_asax ApplicationInstance
     {
         get
         {

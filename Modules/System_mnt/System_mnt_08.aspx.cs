@@ -18,8 +18,8 @@ using BaseClass.Data;
 
 public partial class Modules_System_mnt_System_mnt_08 : ProjBasePage {
     protected System.Web.UI.HtmlControls.HtmlGenericControl System_mnt_08;
-    protected new DefaultProfile Profile { get { return (DefaultProfile)this.Context.Profile; } }
-    protected new ASP.global_asax ApplicationInstance { get { return (ASP.global_asax)(this.Context.ApplicationInstance); } }
+    protected DefaultProfile Profile { get { return (DefaultProfile)this.Context.Profile; } }
+    protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax)(this.Context.ApplicationInstance); } }
 
     //request
     private string m_Action = "";
