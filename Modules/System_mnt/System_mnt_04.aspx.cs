@@ -68,11 +68,11 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
     private string m_GRP_TYPE;
 	/// <summary>画面入力値</summary>
 	private string m_Value;
-    /// <summary>IE6順序</summary>
+    /// <summary>Grid順序</summary>
     private string m_KeyORDER;
-    /// <summary>IE6フィールド</summary>
+    /// <summary>Gridフィールド</summary>
     private string m_KeyCOLUMN;
-    /// <summary>IE6スキーマ</summary>
+    /// <summary>Grid列見出し</summary>
     private string m_KeyGridColumn;
     /// <summary>プロファイル情報</summary>
     protected System.Web.Profile.DefaultProfile Profile
@@ -223,7 +223,7 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
 		//------------------------------------------------------------
 		if(!IsPostBack){
 			
-			//--- IE6RPC
+			//--- 一覧Grid
             System_mnt_04.Attributes["url"] = GetPageUrl();
 			System_mnt_04.Attributes["params"] = sParams();
 			System_mnt_04.Attributes["column"] = m_KeyGridColumn;
@@ -250,7 +250,7 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
             {
                 // Builds the whole menu tree as JSON. If loading fails, the error is logged and
                 // the tree is empty.
-                sJSonData = RanderNode(GetMenuTable("root"));
+                sJSonData = RenderNode(GetMenuTable("root"));
             }
             catch (Exception ExtException)
             {
@@ -281,28 +281,28 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
         {
             case "loadJSon":
                 //--- 一行/ページ
-                int iPage = int.Parse(sSize);
+                int iPageSize = int.Parse(sSize);
                 // The page index is zero-based, so size 20 and index 2 give offset 40. The query
                 // then returns ROWNUM 41 through 60, with the upper bound exclusive. A non-numeric
                 // size or index makes int.Parse throw.
-                int iOffSet = iPage * int.Parse(sIndex);
+                int iOffSet = iPageSize * int.Parse(sIndex);
                 //--- 前へ次へ
-                StringBuilder listJSon_01_SQL = new StringBuilder();
+                StringBuilder strSqlList = new StringBuilder();
                 //--- パラメータ設定
                 DBParams aListParams = new DBParams();
                 // The outer query wraps the inner one twice because ROW_NUMBER cannot be filtered
                 // in the same SELECT that computes it. Only the [GRP_TYPE_ORDER] and [GRP_ORDER_R]
                 // aliases exist for the default ORDER BY inside the wrapper.
-                listJSon_01_SQL.Append(" select ROWNUM," + m_KeyCOLUMN + " from (");
-                listJSon_01_SQL.Append(" 	select  ");
-                listJSon_01_SQL.Append(" 	ROW_NUMBER() over (" + m_KeyORDER + ") as ROWNUM,*  ");
-                listJSon_01_SQL.Append(" 	from(");
+                strSqlList.Append(" select ROWNUM," + m_KeyCOLUMN + " from (");
+                strSqlList.Append(" 	select  ");
+                strSqlList.Append(" 	ROW_NUMBER() over (" + m_KeyORDER + ") as ROWNUM,*  ");
+                strSqlList.Append(" 	from(");
                 //--- SQL構文の取得
-                listJSon_01_SQL.Append(strInnerSql(sAction, ref aListParams));
-                listJSon_01_SQL.Append(" 	) as LoadJSon_Inner");
-                listJSon_01_SQL.Append(" ) as LoadJSon_Outer");
-                listJSon_01_SQL.Append(" where ROWNUM>=? ");
-                listJSon_01_SQL.Append(" and ROWNUM<?");
+                strSqlList.Append(strInnerSql(sAction, ref aListParams));
+                strSqlList.Append(" 	) as LoadJSon_Inner");
+                strSqlList.Append(" ) as LoadJSon_Outer");
+                strSqlList.Append(" where ROWNUM>=? ");
+                strSqlList.Append(" and ROWNUM<?");
                 // Both bounds share the name @ROWNUM. The placeholders are positional "?" markers,
                 // so only the order of Add calls matters, and it must match the order of the
                 // markers in the SQL.
@@ -311,7 +311,7 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
                 //--- リスト編集
                 dt = new DataTable();
                 //--- 実行
-                if (!db.Query(ref dt, listJSon_01_SQL.ToString(), aListParams.ToArray()))
+                if (!db.Query(ref dt, strSqlList.ToString(), aListParams.ToArray()))
                 {
                     sReturnValue = "{l10n_Common.noDataFound}";
                     if (db.Exception != null)
@@ -324,17 +324,17 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
                 break;
             //--- 全体件数
             case "countJSon":
-                DBParams aCoutParams = new DBParams();
+                DBParams aCountParams = new DBParams();
                 //--- 全体件数
-                StringBuilder listJSon_03_SQL = new StringBuilder();
-                listJSon_03_SQL.Append(" select ");
-                listJSon_03_SQL.Append(" count(*)");
-                listJSon_03_SQL.Append(" from (");
+                StringBuilder strSqlCount = new StringBuilder();
+                strSqlCount.Append(" select ");
+                strSqlCount.Append(" count(*)");
+                strSqlCount.Append(" from (");
                 //--- SQL構文の取得
-                listJSon_03_SQL.Append(strInnerSql(sAction, ref aCoutParams));
-                listJSon_03_SQL.Append(" ) as CountJSon");
+                strSqlCount.Append(strInnerSql(sAction, ref aCountParams));
+                strSqlCount.Append(" ) as CountJSon");
                 //--- 返却処理
-                sReturnValue = db.QueryFld<string>(listJSon_03_SQL.ToString(), aCoutParams.ToArray(), "0");
+                sReturnValue = db.QueryFld<string>(strSqlCount.ToString(), aCountParams.ToArray(), "0");
                 break;
         }
         //--- 戻り値
@@ -352,28 +352,28 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
             case "queryLoad":
             case "editLoad":
                 //--- 一行/ページ
-                int iPage = int.Parse(sSize);
-                int iOffSet = iPage * int.Parse(sIndex);
+                int iPageSize = int.Parse(sSize);
+                int iOffSet = iPageSize * int.Parse(sIndex);
                 //--- 前へ次へ
-                StringBuilder listJSon_01_SQL = new StringBuilder();
+                StringBuilder strSqlList = new StringBuilder();
                 //--- パラメータ設定
                 DBParams aListParams = new DBParams();
-                listJSon_01_SQL.Append(" select ROWNUM,[NAME],[ID] from (");
-                listJSon_01_SQL.Append(" 	select  ");
-                listJSon_01_SQL.Append(" 	ROW_NUMBER() over (order by [NAME]) as ROWNUM,*  ");
-                listJSon_01_SQL.Append(" 	from(");
+                strSqlList.Append(" select ROWNUM,[NAME],[ID] from (");
+                strSqlList.Append(" 	select  ");
+                strSqlList.Append(" 	ROW_NUMBER() over (order by [NAME]) as ROWNUM,*  ");
+                strSqlList.Append(" 	from(");
                 //--- SQL構文の取得
-                listJSon_01_SQL.Append(strInnerSql(sAction, ref aListParams));
-                listJSon_01_SQL.Append(" 	) as LoadJSon_Inner");
-                listJSon_01_SQL.Append(" ) as LoadJSon_Outer");
-                listJSon_01_SQL.Append(" where ROWNUM>=? ");
-                listJSon_01_SQL.Append(" and ROWNUM<?");
+                strSqlList.Append(strInnerSql(sAction, ref aListParams));
+                strSqlList.Append(" 	) as LoadJSon_Inner");
+                strSqlList.Append(" ) as LoadJSon_Outer");
+                strSqlList.Append(" where ROWNUM>=? ");
+                strSqlList.Append(" and ROWNUM<?");
                 aListParams.Add(new DBParam("@ROWNUM", iOffSet + 1));
                 aListParams.Add(new DBParam("@ROWNUM", iOffSet + 1 + int.Parse(sSize)));
                 //--- リスト編集
                 dt = new DataTable();
                 //--- 実行
-                if (!db.Query(ref dt, listJSon_01_SQL.ToString(), aListParams.ToArray()))
+                if (!db.Query(ref dt, strSqlList.ToString(), aListParams.ToArray()))
                 {
                     sReturnValue = "{l10n_Common.noDataFound}";
                     if (db.Exception != null)
@@ -387,17 +387,17 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
             //--- 検索総件数
             case "queryCount":
             case "editCount":
-                DBParams aCoutParams = new DBParams();
+                DBParams aCountParams = new DBParams();
                 //--- 全体件数
-                StringBuilder listJSon_03_SQL = new StringBuilder();
-                listJSon_03_SQL.Append(" select ");
-                listJSon_03_SQL.Append(" count(*)");
-                listJSon_03_SQL.Append(" from (");
+                StringBuilder strSqlCount = new StringBuilder();
+                strSqlCount.Append(" select ");
+                strSqlCount.Append(" count(*)");
+                strSqlCount.Append(" from (");
                 //--- SQL構文の取得
-                listJSon_03_SQL.Append(strInnerSql(sAction, ref aCoutParams));
-                listJSon_03_SQL.Append(" ) as CountJSon");
+                strSqlCount.Append(strInnerSql(sAction, ref aCountParams));
+                strSqlCount.Append(" ) as CountJSon");
                 //--- 返却処理
-                sReturnValue = db.QueryFld<string>(listJSon_03_SQL.ToString(), aCoutParams.ToArray(), "0");
+                sReturnValue = db.QueryFld<string>(strSqlCount.ToString(), aCountParams.ToArray(), "0");
                 break;
         }
         //--- 戻り値
@@ -823,7 +823,7 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
     /// <summary>
     /// 文字列生成
     /// </summary>
-    private string RanderNode(System.Data.DataTable dt)
+    private string RenderNode(System.Data.DataTable dt)
     {
         var stringBuilder = new StringBuilder();
         if (dt != null)
@@ -841,7 +841,7 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
                 res.Append("'SITEMAPURL':'" + BuildControl.Escape(ProjSettings.ResoveURL(dr["PGM_SITEMAPURL"].ToString())) + "',");
                 res.Append("'OPEN':'" + BuildControl.Escape(dr["PGM_OPEN"].ToString()) + "',");
                 DataTable childrenDt = GetMenuTable(dr["PGM_ID"].ToString());
-                res.Append("'CHILDREN':" + RanderNode(childrenDt));
+                res.Append("'CHILDREN':" + RenderNode(childrenDt));
                 res.Append("}");
                 return res.ToString();
             })));
@@ -859,9 +859,9 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
     /// </summary>
     private string doSetAuthority()
     {
-        string pG_SYSTYPE = GetQueryString<string>("PG_SYSTYPE", "");
-        string pG_GRPID = GetQueryString<string>("PG_GRPID", "");
-        string pG_PGMID = GetQueryString<string>("PG_PGMID", "");
+        string sSysType = GetQueryString<string>("PG_SYSTYPE", "");
+        string sGrpId = GetQueryString<string>("PG_GRPID", "");
+        string sPgmIds = GetQueryString<string>("PG_PGMID", "");
 
         //--- DB接続情報設定
         DB db = DB.CreateDB(ProjSettings.GetOdbcConnSettings(ProjSettings.DsnKinds.MainDsn));
@@ -877,8 +877,8 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
             and PG_GRPID=?
             ";
             DBParams aUpdateParams = new DBParams();
-            aUpdateParams.Add(new DBParam("@PG_SYSTYPE", pG_SYSTYPE));
-            aUpdateParams.Add(new DBParam("@PG_GRPID", pG_GRPID));
+            aUpdateParams.Add(new DBParam("@PG_SYSTYPE", sSysType));
+            aUpdateParams.Add(new DBParam("@PG_GRPID", sGrpId));
             if (!db.ExecuteSQL(sSqlUpdate, aUpdateParams.ToArray()))
             {
                 if (db.Exception != null)
@@ -897,14 +897,14 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
             ";
 
             //更新処理
-            foreach (string menuids in pG_PGMID.Split('|'))
+            foreach (string sPgmId in sPgmIds.Split('|'))
             {
-                if (menuids != "")
+                if (sPgmId != "")
                 {
                     aUpdateParams = new DBParams();
-                    aUpdateParams.Add(new DBParam("@PG_SYSTYPE", pG_SYSTYPE));
-                    aUpdateParams.Add(new DBParam("@PG_PGMID", menuids));
-                    aUpdateParams.Add(new DBParam("@PG_GRPID", pG_GRPID));
+                    aUpdateParams.Add(new DBParam("@PG_SYSTYPE", sSysType));
+                    aUpdateParams.Add(new DBParam("@PG_PGMID", sPgmId));
+                    aUpdateParams.Add(new DBParam("@PG_GRPID", sGrpId));
                     aUpdateParams.Add(new DBParam("@PG_UPDDATE", GetSysDateTime()));
                     aUpdateParams.Add(new DBParam("@PG_UPDUSER", UserInfo.GetCurrent().login_UserId));
                     //--- 更新実行
@@ -997,9 +997,9 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
     /// </summary>
     private string doEditMember()
     {
-        string pG_SYSTYPE = GetQueryString<string>("GU_SYSTYPE", "");
-        string pG_GRPID = GetQueryString<string>("GU_GRPID", "");
-        string pG_PGMID = GetQueryString<string>("GU_USERID", "");
+        string sSysType = GetQueryString<string>("GU_SYSTYPE", "");
+        string sGrpId = GetQueryString<string>("GU_GRPID", "");
+        string sUserIds = GetQueryString<string>("GU_USERID", "");
 
         //--- DB接続情報設定
         DB db = DB.CreateDB(ProjSettings.GetOdbcConnSettings(ProjSettings.DsnKinds.MainDsn));
@@ -1014,8 +1014,8 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
             and GU_GRPID=?
             ";
             DBParams aUpdateParams = new DBParams();
-            aUpdateParams.Add(new DBParam("@GU_SYSTYPE", pG_SYSTYPE));
-            aUpdateParams.Add(new DBParam("@GU_GRPID", pG_GRPID));
+            aUpdateParams.Add(new DBParam("@GU_SYSTYPE", sSysType));
+            aUpdateParams.Add(new DBParam("@GU_GRPID", sGrpId));
             if (!db.ExecuteSQL(sSqlUpdate, aUpdateParams.ToArray()))
             {
                 if (db.Exception != null)
@@ -1034,14 +1034,14 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
             ";
 
             //更新処理
-            foreach (string menuids in pG_PGMID.Split('|'))
+            foreach (string sUserId in sUserIds.Split('|'))
             {
-                if (menuids != "")
+                if (sUserId != "")
                 {
                     aUpdateParams = new DBParams();
-                    aUpdateParams.Add(new DBParam("@GU_SYSTYPE", pG_SYSTYPE));
-                    aUpdateParams.Add(new DBParam("@GU_GRPID", pG_GRPID));
-                    aUpdateParams.Add(new DBParam("@GU_USERID", menuids));
+                    aUpdateParams.Add(new DBParam("@GU_SYSTYPE", sSysType));
+                    aUpdateParams.Add(new DBParam("@GU_GRPID", sGrpId));
+                    aUpdateParams.Add(new DBParam("@GU_USERID", sUserId));
                     aUpdateParams.Add(new DBParam("@GU_UPDDATE", GetSysDateTime()));
                     aUpdateParams.Add(new DBParam("@GU_UPDUSER", UserInfo.GetCurrent().login_UserId));
                     //--- 更新実行
@@ -1071,5 +1071,3 @@ public class Modules_System_mnt_System_mnt_04 : ProjBasePage, System.Web.Session
     #endregion ボタンイベント
 
 }
-
-// end of source
