@@ -98,7 +98,7 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
                 case ".jpeg":
                 case ".gif":
                 case ".bmp":
-                    MemoryStream compressedImageMs = new MemoryStream();
+                    MemoryStream compressedImageMs;
                     var image = System.Drawing.Image.FromStream(oFile.InputStream, false, false);
                     int imgWidth = 0, imgHeight = 0;
                     FileManager.GetImgWidthHeight(ref image, 1000, ref imgWidth, ref imgHeight);
@@ -141,14 +141,13 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
 
             DB oDB = DB.CreateDB(ProjSettings.GetOdbcConnSettings());
 
-            String sSQL;
-            sSQL = "";
+            String sSQL = "";
             sSQL += " select ";
             sSQL += " UPF_PHOTO";
             sSQL += " from SYS_USERPROFILE ";
             sSQL += " where UPF_USERID=? ";
             DBParams aParamSearch = new DBParams();
-            aParamSearch.Add(new DBParam("@MB_USERID", m_USERID));
+            aParamSearch.Add(new DBParam("@UPF_USERID", m_USERID));
             Byte[] data = oDB.QueryFld<Byte[]>(sSQL, aParamSearch.ToArray(), Encoding.UTF8.GetBytes(" "));
 
             Response.AddHeader("Content-Length", data.Length.ToString());
@@ -181,13 +180,13 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
             divUB_SYSTYPE.Attributes["value"] = UserInfo.GetCurrent().login_SysType;
             divUB_SYSTYPE.Disabled = true;
 
-            divUB_ROLE.Attributes["source"] = oBuildControl.ArrayObjectFilter(dtHosipital(UserInfo.GetCurrent().login_SysType, "role"));
+            divUB_ROLE.Attributes["source"] = oBuildControl.ArrayObjectFilter(dtHospital(UserInfo.GetCurrent().login_SysType, "role"));
             divUB_ROLE.Attributes["firstempty"] = "true";
 
-            divUB_GROUP.Attributes["source"] = oBuildControl.ArrayObjectFilter(dtHosipital(UserInfo.GetCurrent().login_SysType, "group"));
+            divUB_GROUP.Attributes["source"] = oBuildControl.ArrayObjectFilter(dtHospital(UserInfo.GetCurrent().login_SysType, "group"));
             divUB_GROUP.Attributes["firstempty"] = "true";
 
-            divTEAM.Attributes["source"] = oBuildControl.ArrayObjectFilter(dtHosipital(UserInfo.GetCurrent().login_SysType, "team"));
+            divTEAM.Attributes["source"] = oBuildControl.ArrayObjectFilter(dtHospital(UserInfo.GetCurrent().login_SysType, "team"));
             divTEAM.Attributes["firstempty"] = "true";
         }
     }
@@ -321,14 +320,12 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
     private String sParams()
     {
         System.Text.StringBuilder sbRes = new System.Text.StringBuilder();
-        /*stStart*/
         sbRes.Append("{");
 
         sbRes.Append("\"column\": \"" + UrlEncode(m_KeyCOLUMN) + "\",");
         sbRes.Append("\"order\": \"" + UrlEncode(m_KeyORDER) + "\"");
 
         sbRes.Append("}");
-        /*stEnd*/
         return sbRes.ToString();
     }
 
@@ -350,8 +347,8 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
         where GU_USERID+'@'+GU_SYSTYPE=? 
         ");
         aParams.Add(new DBParam("@KEY", sValue));
-        DataTable oTable = new DataTable();
-        oDB.GetDataTable(ref oTable, strSQL.ToString(), aParams.ToArray());
+        var dtGroup = new DataTable();
+        oDB.GetDataTable(ref dtGroup, strSQL.ToString(), aParams.ToArray());
 
         strSQL = new System.Text.StringBuilder();
         aParams = new DBParams();
@@ -366,8 +363,8 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
         where UB_USERID=? 
         ");
         aParams.Add(new DBParam("@KEY", sValue.Split('@')[0]));    //UB_USERID@SysType
-        DataTable oTable2 = new DataTable();
-        if (oDB.Query(ref oTable2, strSQL.ToString(), aParams.ToArray()) == false)
+        DataTable oTable = new DataTable();
+        if (oDB.Query(ref oTable, strSQL.ToString(), aParams.ToArray()) == false)
         {
             sResult = "{l10n_Common.noDataFound}";
             if (oDB.Exception != null)
@@ -377,21 +374,21 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
         }
         else
         {
-            oTable2.Columns.Add("UB_ROLE");
-            oTable2.Columns.Add("UB_GROUP");
-            oTable2.Columns.Add("UB_TEAM");
-            oTable2.Columns["UB_PWD"].ReadOnly = false;
+            oTable.Columns.Add("UB_ROLE");
+            oTable.Columns.Add("UB_GROUP");
+            oTable.Columns.Add("UB_TEAM");
+            oTable.Columns["UB_PWD"].ReadOnly = false;
 
-            foreach (DataRow rRow in oTable2.Rows)
+            foreach (DataRow rRow in oTable.Rows)
             {
                 rRow["UB_PWD"] = "";
-                rRow["UB_ROLE"] = string.Join(",", Array.ConvertAll(oTable.Select("GRP_TYPE='role'"), drGroup => drGroup["GRP_ID"].ToString())); 
-                rRow["UB_GROUP"] = string.Join(",", Array.ConvertAll(oTable.Select("GRP_TYPE='group'"), drGroup => drGroup["GRP_ID"].ToString()));
-                rRow["UB_TEAM"] = string.Join(",", Array.ConvertAll(oTable.Select("GRP_TYPE='team'"), drGroup => drGroup["GRP_ID"].ToString()));
+                rRow["UB_ROLE"] = string.Join(",", Array.ConvertAll(dtGroup.Select("GRP_TYPE='role'"), drGroup => drGroup["GRP_ID"].ToString())); 
+                rRow["UB_GROUP"] = string.Join(",", Array.ConvertAll(dtGroup.Select("GRP_TYPE='group'"), drGroup => drGroup["GRP_ID"].ToString()));
+                rRow["UB_TEAM"] = string.Join(",", Array.ConvertAll(dtGroup.Select("GRP_TYPE='team'"), drGroup => drGroup["GRP_ID"].ToString()));
 
             }
 
-            sResult = BaseClass.Convert.ConvDtToJSon(oTable2);    
+            sResult = BaseClass.Convert.ConvDtToJSon(oTable);    
         }
 
         return sResult;
@@ -403,7 +400,6 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
         String sSQL;
         DBParams aParams;
 
-        /*Control Validator Part-2*/
         sSQL = @"
         select 
         UB_USERID 
@@ -592,7 +588,6 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
         String sSQL;
         DBParams aParams;
 
-        /*Control Validator Part-2*/
         if (GetQueryString("txtUB_USERID", "").ToLower() != GetQueryString("hidKEY", "").ToLower())
         {
             sSQL = @"
@@ -831,7 +826,7 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
         }
     }
 
-    private DataTable dtHosipital(String sSysType, String sType)
+    private DataTable dtHospital(String sSysType, String sType)
     {
         DB oDB = DB.CreateDB(ProjSettings.GetOdbcConnSettings());
         DataTable oTable;
@@ -847,7 +842,7 @@ public partial class Modules_System_mnt_System_mnt_05 : ProjBasePage
         and GRP_TYPE=? 
         order by GRP_ORDER
         ");
-        aParamSearch.Add(new DBParam("@GRP_TYPE", sSysType));
+        aParamSearch.Add(new DBParam("@GRP_SYSTYPE", sSysType));
         aParamSearch.Add(new DBParam("@GRP_TYPE", sType));
         oTable = new DataTable();
         oDB.GetDataTable(ref oTable, sbSQL.ToString(), aParamSearch.ToArray());

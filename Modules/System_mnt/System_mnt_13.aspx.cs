@@ -61,8 +61,8 @@ public class Modules_System_mnt_System_mnt_13 : ProjBasePage, System.Web.Session
 
             case "preview":
                 HttpPostedFile f=Request.Files["fileSingleUpload"];
-                string[] a = f.FileName.Split('\\');
-                string PhotoName = a[a.Length - 1];
+                string[] aPath = f.FileName.Split('\\');
+                string PhotoName = aPath[aPath.Length - 1];
                 int dotIndex = PhotoName.LastIndexOf('.');
                 string extname = dotIndex >= 0 ? PhotoName.Substring(dotIndex).ToLower() : "";
                 switch (extname)
@@ -73,13 +73,13 @@ public class Modules_System_mnt_System_mnt_13 : ProjBasePage, System.Web.Session
                     case ".gif":
                     case ".bmp":
 
-                        MemoryStream imgMemoryStream = new MemoryStream();
-                        System.Drawing.Image image1 = System.Drawing.Image.FromStream(f.InputStream, false, false);
+                        MemoryStream imgMemoryStream;
+                        System.Drawing.Image image = System.Drawing.Image.FromStream(f.InputStream, false, false);
                         int intWidth = 0;//宽
                         int intHeight = 0;//高
-                        FileManager.GetImgWidthHeight(ref image1, 1000, ref intWidth, ref intHeight);
-                        imgMemoryStream = FileManager.compressImage(ref image1, intWidth, intHeight, 50);
-                        image1.Dispose();
+                        FileManager.GetImgWidthHeight(ref image, 1000, ref intWidth, ref intHeight);
+                        imgMemoryStream = FileManager.compressImage(ref image, intWidth, intHeight, 50);
+                        image.Dispose();
                         Session["preview"] = imgMemoryStream.ToArray();
                         imgMemoryStream.Close();
                         imgMemoryStream.Dispose();
@@ -121,11 +121,11 @@ public class Modules_System_mnt_System_mnt_13 : ProjBasePage, System.Web.Session
                 sql += " from SYS_USERPROFILE ";
                 sql += " where UPF_USERID=? ";
                 DBParams dbp = new DBParams();
-                dbp.Add(new DBParam("@MB_USERID", m_USERID));
-                byte[] sFileSize = db.QueryFld<byte[]>(sql, dbp.ToArray(), System.Text.Encoding.UTF8.GetBytes(" "));
+                dbp.Add(new DBParam("@UPF_USERID", m_USERID));
+                byte[] data = db.QueryFld<byte[]>(sql, dbp.ToArray(), System.Text.Encoding.UTF8.GetBytes(" "));
 
-                Response.AddHeader("Content-Length", sFileSize.Length.ToString());
-                Response.BinaryWrite(sFileSize);
+                Response.AddHeader("Content-Length", data.Length.ToString());
+                Response.BinaryWrite(data);
                 Response.End();
                 return;
 
@@ -151,13 +151,13 @@ public class Modules_System_mnt_System_mnt_13 : ProjBasePage, System.Web.Session
             divUB_SYSTYPE.Attributes["value"] = UserInfo.GetCurrent().login_SysType;
             divUB_SYSTYPE.Disabled = true;
 
-            divUB_ROLE.Attributes["source"] = bc.ArrayObjectFilter(dtHosipital(UserInfo.GetCurrent().login_SysType,"role"));
+            divUB_ROLE.Attributes["source"] = bc.ArrayObjectFilter(dtHospital(UserInfo.GetCurrent().login_SysType,"role"));
             divUB_ROLE.Attributes["firstempty"] = "true";
             
-            divUB_GROUP.Attributes["source"] = bc.ArrayObjectFilter(dtHosipital(UserInfo.GetCurrent().login_SysType, "group"));
+            divUB_GROUP.Attributes["source"] = bc.ArrayObjectFilter(dtHospital(UserInfo.GetCurrent().login_SysType, "group"));
             divUB_GROUP.Attributes["firstempty"] = "true";
             
-            divTEAM.Attributes["source"] = bc.ArrayObjectFilter(dtHosipital(UserInfo.GetCurrent().login_SysType, "team"));
+            divTEAM.Attributes["source"] = bc.ArrayObjectFilter(dtHospital(UserInfo.GetCurrent().login_SysType, "team"));
             divTEAM.Attributes["firstempty"] = "true";
 
             txtUB_NAME.Disabled = true;
@@ -184,7 +184,7 @@ public class Modules_System_mnt_System_mnt_13 : ProjBasePage, System.Web.Session
     }
     #endregion
 
-    #region private functions #2 填充
+    #region private functions 填充
     private string detailJSon(string sValue)
     {
 
@@ -238,9 +238,9 @@ public class Modules_System_mnt_System_mnt_13 : ProjBasePage, System.Web.Session
             dtDetail.Columns.Add("UB_TEAM");
             foreach (DataRow dr in dtDetail.Rows)
             {
-                dr["UB_ROLE"] = string.Join(",", Array.ConvertAll<DataRow, string>(dtGroupList.Select("GRP_TYPE='role'"), dr2 => dr2["GRP_ID"].ToString()));
-                dr["UB_GROUP"] = string.Join(",", Array.ConvertAll<DataRow, string>(dtGroupList.Select("GRP_TYPE='group'"), dr2 => dr2["GRP_ID"].ToString()));
-                dr["UB_TEAM"] = string.Join(",", Array.ConvertAll<DataRow, string>(dtGroupList.Select("GRP_TYPE='team'"), dr2 => dr2["GRP_ID"].ToString()));
+                dr["UB_ROLE"] = string.Join(",", Array.ConvertAll<DataRow, string>(dtGroupList.Select("GRP_TYPE='role'"), drGroup => drGroup["GRP_ID"].ToString()));
+                dr["UB_GROUP"] = string.Join(",", Array.ConvertAll<DataRow, string>(dtGroupList.Select("GRP_TYPE='group'"), drGroup => drGroup["GRP_ID"].ToString()));
+                dr["UB_TEAM"] = string.Join(",", Array.ConvertAll<DataRow, string>(dtGroupList.Select("GRP_TYPE='team'"), drGroup => drGroup["GRP_ID"].ToString()));
             }
             DetailJSon = BaseClass.Convert.ConvDtToJSon(dtDetail);
         }
@@ -250,7 +250,7 @@ public class Modules_System_mnt_System_mnt_13 : ProjBasePage, System.Web.Session
     }
     #endregion
 
-    #region private functions #3 更新
+    #region private functions 更新
     private string doUpdate()
     {
         DBParams dbp;
@@ -329,7 +329,7 @@ public class Modules_System_mnt_System_mnt_13 : ProjBasePage, System.Web.Session
     #endregion
 
     #region 取得群组选项
-    private DataTable dtHosipital(string sSysType, string sType)
+    private DataTable dtHospital(string sSysType, string sType)
     {
         DB db = DB.CreateDB(ProjSettings.GetOdbcConnSettings(ProjSettings.DsnKinds.System));
         StringBuilder sbSql = new StringBuilder();
@@ -344,7 +344,7 @@ public class Modules_System_mnt_System_mnt_13 : ProjBasePage, System.Web.Session
         and GRP_TYPE=? 
         order by GRP_ORDER
         ");
-        dbp.Add(new DBParam("@GRP_TYPE", sSysType));
+        dbp.Add(new DBParam("@GRP_SYSTYPE", sSysType));
         dbp.Add(new DBParam("@GRP_TYPE", sType));
         DataTable dt = new DataTable();
         db.GetDataTable(ref dt, sbSql.ToString(), dbp.ToArray());
