@@ -190,8 +190,8 @@ public partial class Modules_System_mnt_System_mnt_03 : ProjBasePage, IRequiresS
             //---查詢
             DataTable dt = new DataTable();
 
-            //每頁幾筆
-            int intLargestPerPage = int.Parse(sSize) * int.Parse(sIndex);
+            //起始筆數
+            int intStart = int.Parse(sSize) * int.Parse(sIndex);
 
             //組建SQL
             StringBuilder sb = new StringBuilder();
@@ -210,8 +210,8 @@ public partial class Modules_System_mnt_System_mnt_03 : ProjBasePage, IRequiresS
             sb.Append(" and ROWNUM<?");
             // The two ROWNUM values bind to the two '?' marks in the order they were added. The
             // bounds must stay in this order: lower first, then upper.
-            oParams.Add(new DBParam("@ROWNUM", intLargestPerPage + 1));
-            oParams.Add(new DBParam("@ROWNUM", (intLargestPerPage + 1 + int.Parse(sSize))));
+            oParams.Add(new DBParam("@ROWNUM", intStart + 1));
+            oParams.Add(new DBParam("@ROWNUM", (intStart + 1 + int.Parse(sSize))));
 
             if (!db.Query(ref dt, sb.ToString(), oParams.ToArray()))
             {
