@@ -414,7 +414,7 @@ public partial class Modules_System_mnt_System_mnt_08 : ProjBasePage {
         }
         DB db = DB.CreateDB(ProjSettings.GetOdbcConnSettings(ProjSettings.DsnKinds.BaseData));
 
-        #region insert validation
+        #region update validation
         {
             string sSql = @"
             select 
@@ -604,8 +604,8 @@ public partial class Modules_System_mnt_System_mnt_08 : ProjBasePage {
                 aryMsg.Add("/* " + drType["WD_NAME"].ToString() + " */@@@");
                 // Doubling the quote keeps a group code that contains ' from breaking the
                 // DataTable filter expression.
-                foreach (DataRow drDetial in dt.Select("WD_TYPE='" + drType["WD_CODE"].ToString().Replace("'", "''") + "'")) {
-                    aryMsg.Add("\"" + drType["WD_CODE"].ToString() + "_" + drDetial["WD_CODE"].ToString() + "\":\"" + drDetial["WD_NAME"].ToString() + "\",@@@");
+                foreach (DataRow drDetail in dt.Select("WD_TYPE='" + drType["WD_CODE"].ToString().Replace("'", "''") + "'")) {
+                    aryMsg.Add("\"" + drType["WD_CODE"].ToString() + "_" + drDetail["WD_CODE"].ToString() + "\":\"" + drDetail["WD_NAME"].ToString() + "\",@@@");
                 }
                 // This empty marker adds a blank line after each group.
                 aryMsg.Add ("@@@");
@@ -628,8 +628,8 @@ public partial class Modules_System_mnt_System_mnt_08 : ProjBasePage {
         // The file name carries the prefix, so exports from different word tables don't overwrite
         // each other.
         Response.AddHeader("content-disposition", "attachment;filename=l10n_Word_" + m_KeyPREFIX + ".json");
-        // These three bytes are written ahead of the UTF-8 body.
-        byte[] b = new byte[] { 0xEF, 0xBB, 0xBF };
+        // The UTF-8 byte order mark is written ahead of the body.
+        byte[] b = System.Text.Encoding.UTF8.GetPreamble();
         Response.BinaryWrite(b);
         Response.BinaryWrite(System.Text.Encoding.UTF8.GetBytes(msg));
         Response.End();
